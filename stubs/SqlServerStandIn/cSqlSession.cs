@@ -38,7 +38,6 @@ internal sealed class cSqlSession : IDisposable
     private bool bImplicitTransactions;
 
     public string szDatabase { get; }
-    public bool bInTransaction => oTransaction != null;
 
     public cSqlSession(string szFolder, string szDatabase, int iSpid, bool bDenyDdl, string szClientAddress)
     {
@@ -129,7 +128,6 @@ internal sealed class cSqlSession : IDisposable
         if (oMatch.Success) { bImplicitTransactions = oMatch.Groups[1].Value.Equals("ON", StringComparison.OrdinalIgnoreCase); return new cResult(); }
         // Other session options have no meaning for SQLite.
         if (Regex.IsMatch(szMasked, @"^SET\s", eIgnoreCase)) { return new cResult(); }
-        if (Regex.IsMatch(szMasked, @"^BEGIN\s+TRAN(SACTION)?$", eIgnoreCase)) { BeginTransaction(); return new cResult(); }
         oMatch = Regex.Match(szMasked, @"^(IF\s+@@TRANCOUNT\s*>\s*0\s+)?(COMMIT|ROLLBACK)(\s+TRAN(SACTION)?)?$", eIgnoreCase);
         if (oMatch.Success)
         {
@@ -248,7 +246,6 @@ internal sealed class cSqlSession : IDisposable
         szSql = Regex.Replace(szSql, @"\(\s*max\s*\)", "", eIgnoreCase);
         szSql = Regex.Replace(szSql, @"\bCOUNT_BIG\s*\(", "COUNT(", eIgnoreCase);
         szSql = Regex.Replace(szSql, @"@@SPID\b", iSpid.ToString(CultureInfo.InvariantCulture), eIgnoreCase);
-        szSql = Regex.Replace(szSql, @"@@TRANCOUNT\b", oTransaction == null ? "0" : "1", eIgnoreCase);
         szSql = Regex.Replace(szSql, @"@@VERSION\b", "STANDIN_VERSION()", eIgnoreCase);
         szSql = Regex.Replace(szSql, @"^CREATE\s+TABLE\s+(?=\[?#)", "CREATE TEMP TABLE ", eIgnoreCase);
         szSql = Regex.Replace(szSql, @"^CREATE\s+(UNIQUE\s+)?(NON)?CLUSTERED\s+INDEX", "CREATE $1INDEX", eIgnoreCase);

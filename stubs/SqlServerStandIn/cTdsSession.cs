@@ -14,16 +14,13 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
     private const byte byPrelogin = 0x12, byLogin = 0x10, byBatch = 0x01, byRpc = 0x03, byAttention = 0x06, byTransaction = 0x0E;
     private const byte byDone = 0xFD, byDoneProc = 0xFE, byDoneInProc = 0xFF;
     private const int iDoneMore = 0x01, iDoneError = 0x02, iDoneCount = 0x10, iDoneAttention = 0x20;
-    // Latin1_General_CI_AS
-    private static readonly byte[] abyCollation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     private static int iLastSpid = 50;
     private static long lnLastTransaction;
     private readonly int iSpid = Interlocked.Increment(ref iLastSpid);
     private NetworkStream oStream = null!;
     private int iPacketSize = 4096;
     private byte[] abyTransaction = new byte[8];
-    private static readonly Dictionary<int, string> aszProcedures = new() { [10] = "sp_executesql", [11] = "sp_prepare", [12] = "sp_execute", [13] = "sp_prepexec", [15] = "sp_unprepare" };
-    private readonly Dictionary<int, (string szSql, string? szDeclarations)> oPrepared = [];
+    private static readonly Dictionary<int, string> aszProcedures = new() { [10] = "sp_executesql", [13] = "sp_prepexec", [15] = "sp_unprepare" };
     private int iLastHandle;
     private cSqlSession? oSql;
 
@@ -169,7 +166,7 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
             return false;
         }
         o.EnvChange(1, szDatabase, "master");
-        o.EnvChange(7, abyCollation, []);
+        o.EnvChange(7, cTokenWriter.abyCollation, []);
         o.EnvChange(2, "us_english", "");
         o.LoginAck();
         string szSize = iPacketSize.ToString(CultureInfo.InvariantCulture);
@@ -212,9 +209,8 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
     }
 
     /// <summary>
-    /// sp_executesql (10), and the prepared path that FreeTDS takes for SQLPrepare: sp_prepare
-    /// (11), sp_execute (12), sp_prepexec (13) and sp_unprepare (15). A prepared statement's handle
-    /// goes back as an output parameter.
+    /// sp_executesql (10), and what FreeTDS sends for a prepared statement run once (isql does):
+    /// sp_prepexec (13), whose handle goes back as an output parameter, and sp_unprepare (15).
     /// </summary>
     private byte[] Rpc(byte[] aby)
     {
@@ -238,15 +234,11 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
         switch (szProcedure)
         {
             case "sp_executesql": (szSql, szDeclarations, iValues) = (Argument(0) as string, Argument(1) as string, 2); break;
-            case "sp_prepare" or "sp_prepexec":
+            case "sp_prepexec":
                 iHandle = ++iLastHandle;
-                oPrepared[iHandle.Value] = (Argument(2) as string ?? "", Argument(1) as string);
-                if (szProcedure == "sp_prepexec") { (szSql, szDeclarations, iValues) = (Argument(2) as string, Argument(1) as string, 3); }
+                (szSql, szDeclarations, iValues) = (Argument(2) as string, Argument(1) as string, 3);
                 break;
-            case "sp_execute" when oPrepared.TryGetValue(Convert.ToInt32(Argument(0) ?? 0, CultureInfo.InvariantCulture), out var oStatement):
-                (szSql, szDeclarations, iValues) = (oStatement.szSql, oStatement.szDeclarations, 1);
-                break;
-            case "sp_unprepare": oPrepared.Remove(Convert.ToInt32(Argument(0) ?? 0, CultureInfo.InvariantCulture)); break;
+            case "sp_unprepare": break;
             default:
                 return Tokens(o =>
                 {
@@ -298,6 +290,8 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
 /// <summary>Writes TDS tokens in little-endian order.</summary>
 internal sealed class cTokenWriter
 {
+    // Latin1_General_CI_AS
+    internal static readonly byte[] abyCollation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     private readonly MemoryStream oBuffer = new MemoryStream();
 
     public byte[] ToArray() => oBuffer.ToArray();
@@ -387,7 +381,7 @@ internal sealed class cTokenWriter
                 case eColumnKind.BigInt: Bytes([0x26, 8]); break;
                 case eColumnKind.Float: Bytes([0x6D, 8]); break;
                 case eColumnKind.Binary: Byte(0xA5); UShort(0xFFFF); break;
-                default: Byte(0xE7); UShort(abMax[i] ? 0xFFFF : 8000); Bytes([0x09, 0x04, 0xD0, 0x00, 0x34]); break;
+                default: Byte(0xE7); UShort(abMax[i] ? 0xFFFF : 8000); Bytes(abyCollation); break;
             }
             BVarchar(aoColumns[i].szName.Length > 128 ? aoColumns[i].szName[..128] : aoColumns[i].szName);
         }
