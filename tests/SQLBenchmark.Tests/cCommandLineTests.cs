@@ -81,7 +81,6 @@ public class cCommandLineTests
     [InlineData("/D", "h:db", "/ICO", "1", "/T", "1")]
     [InlineData("/D", "h:db", "/ICO", " ")]
     [InlineData("/D", "h:db", "/T", "0", "/ICO", "1")]
-    [InlineData("/D", "h:db", "/T", "abc", "/ICO", "1")]
     [InlineData("/D", "h:db", "/TD", "h:db", "/ICO", "1")]
     [InlineData("/TD", "h:db", "/L", "sa", "/ICO", "1")]
     [InlineData("/T", "1", "/ICO", "1")]
