@@ -35,7 +35,7 @@ internal static class cCliParser
     {
         List<string> aszItems = Expand(aszArguments);
         cCliOptions oOptions = new cCliOptions();
-        bool bDirect = false, bTrusted = false;
+        bool bDirect = false;
         for (int i = 0; i < aszItems.Count; i++)
         {
             string szOption = aszItems[i].ToUpperInvariant();
@@ -46,7 +46,7 @@ internal static class cCliParser
             switch (szOption)
             {
                 case "/D": oOptions.szTarget = szValue; bDirect = true; break;
-                case "/TD": oOptions.szTarget = szValue; bTrusted = true; break;
+                case "/TD": oOptions.szTarget = szValue; oOptions.bTrusted = true; break;
                 case "/L": oOptions.szLogin = szValue; break;
                 case "/H": oOptions.szPassword = szValue; break;
                 case "/P": oOptions.szPlatform = szValue; break;
@@ -67,12 +67,11 @@ internal static class cCliParser
                     break;
             }
         }
-        oOptions.bTrusted = bTrusted;
         // /CRC only checks a saved report, so nothing else is required with it.
         if (oOptions.szCheckCrcPath != null) { return oOptions; }
-        if (bDirect && bTrusted) { throw new cCliException("/D a /TD nelze kombinovat."); }
-        if (!bDirect && !bTrusted) { throw new cCliException("Chybí cíl /D nebo /TD."); }
-        if (bTrusted && (oOptions.szLogin != null || oOptions.szPassword != null)) { throw new cCliException("/L a /H lze použít jen s /D."); }
+        if (bDirect && oOptions.bTrusted) { throw new cCliException("/D a /TD nelze kombinovat."); }
+        if (!bDirect && !oOptions.bTrusted) { throw new cCliException("Chybí cíl /D nebo /TD."); }
+        if (oOptions.bTrusted && (oOptions.szLogin != null || oOptions.szPassword != null)) { throw new cCliException("/L a /H lze použít jen s /D."); }
         if (oOptions.szIco.Length == 0) { throw new cCliException("Chybí povinný poslední argument /ICO."); }
         return oOptions;
     }
