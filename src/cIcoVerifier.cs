@@ -20,7 +20,7 @@ internal static class cIcoVerifier
         try
         {
             using OdbcCommand oCommand = new OdbcCommand("SELECT COUNT_BIG(*) FROM dbo.ksbench_ico WHERE ico = ?", oConnection);
-            oCommand.Parameters.Add("p_ico", OdbcType.VarChar, 8).Value = szIco;
+            oCommand.Parameters.Add("p_ico", OdbcType.VarChar).Value = szIco;
             lnCount = Convert.ToInt64(oCommand.ExecuteScalar(), CultureInfo.InvariantCulture);
         }
         catch (OdbcException oException)

@@ -73,10 +73,12 @@ public class cBenchmarkRunTests(cStandInFixture oStandIn) : IClassFixture<cStand
         Assert.True(cCrcReport.Verify(Path.Combine(szFolder, "report.html")).bOk);
     }
 
-    [Fact]
-    public void UnregisteredCompanyIdExitsSixWithoutReport()
+    [Theory]
+    [InlineData("87654321")]
+    [InlineData(cStandInFixture.szIco + "0")]
+    public void UnregisteredCompanyIdExitsSixWithoutReport(string szIco)
     {
-        (int iExitCode, string szOutput, string? szHtml) = Run("bench", "bench", cStandInFixture.szPassword, "87654321");
+        (int iExitCode, string szOutput, string? szHtml) = Run("bench", "bench", cStandInFixture.szPassword, szIco);
         Assert.Equal(6, iExitCode);
         Assert.Contains("OVĚŘENÍ IČO: ", szOutput);
         Assert.Null(szHtml);
