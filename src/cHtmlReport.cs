@@ -41,36 +41,36 @@ internal static class cHtmlReport
   h.AppendLine("</section>");
   h.AppendLine("<section><h2>Přehled testů</h2><div class=\"scroll\"><table><thead><tr><th>Test</th><th>Stav</th><th class=\"num\">Medián</th><th class=\"num\">P95</th><th class=\"num\">Minimum</th><th class=\"num\">Maximum</th><th class=\"num\">Cykly</th><th class=\"num\">Vzorky</th><th class=\"num\">Propustnost</th><th class=\"num\">Index etalonu</th></tr></thead><tbody>");
   // Skipped takes precedence over success, so a skipped test never shows as OK or Chyba.
-  foreach(cTestResult TR in oReport.aoTests){string st=TR.bSkipped?"Vynecháno":TR.bSuccess?"OK":"Chyba";string cls=TR.bSkipped?"skip":TR.bSuccess?"ok":"bad";
-   h.Append("<tr><td><strong>").Append(Esc(TR.szTestId)).Append("</strong><div class=\"sub\">").Append(Esc(TR.szTitle)).Append("</div></td>");
+  foreach(cTestResult oTest in oReport.aoTests){string st=oTest.bSkipped?"Vynecháno":oTest.bSuccess?"OK":"Chyba";string cls=oTest.bSkipped?"skip":oTest.bSuccess?"ok":"bad";
+   h.Append("<tr><td><strong>").Append(Esc(oTest.szTestId)).Append("</strong><div class=\"sub\">").Append(Esc(oTest.szTitle)).Append("</div></td>");
    h.Append("<td class=\"").Append(cls).Append("\">").Append(st).Append("</td>");
    // The unit is added only when a value exists, so a missing statistic shows just the dash.
-   foreach(double? v in new double?[]{TR.dMedian,TR.dP95,TR.dMinimum,TR.dMaximum})h.Append("<td class=\"num\">").Append(Fmt(v)).Append(" ").Append(v.HasValue?Esc(TR.szUnit):"").Append("</td>");
-   h.Append("<td class=\"num\">").Append(TR.iSuccessfulCycles).Append("</td>");
-   h.Append("<td class=\"num\">").Append(TR.iValidSamples).Append("</td>");
-   h.Append("<td class=\"num\">").Append(Fmt(TR.dThroughputOpsPerSec)).Append(TR.dThroughputOpsPerSec.HasValue?" "+Esc(TR.szThroughputUnit):"").Append("</td>");
-   h.Append("<td class=\"num\">").Append(Fmt(TR.dIndexPct)).Append(TR.dIndexPct.HasValue?" %":"").Append("</td></tr>");
+   foreach(double? v in new double?[]{oTest.dMedian,oTest.dP95,oTest.dMinimum,oTest.dMaximum})h.Append("<td class=\"num\">").Append(Fmt(v)).Append(" ").Append(v.HasValue?Esc(oTest.szUnit):"").Append("</td>");
+   h.Append("<td class=\"num\">").Append(oTest.iSuccessfulCycles).Append("</td>");
+   h.Append("<td class=\"num\">").Append(oTest.iValidSamples).Append("</td>");
+   h.Append("<td class=\"num\">").Append(Fmt(oTest.dThroughputOpsPerSec)).Append(oTest.dThroughputOpsPerSec.HasValue?" "+Esc(oTest.szThroughputUnit):"").Append("</td>");
+   h.Append("<td class=\"num\">").Append(Fmt(oTest.dIndexPct)).Append(oTest.dIndexPct.HasValue?" %":"").Append("</td></tr>");
   }
   h.AppendLine("</tbody></table></div><p class=\"sub\">Index etalonu: 100 % = referenční výkon. Vyšší procento znamená lepší výsledek; je dostupný jen při přesné shodě profilu, algoritmu a metriky.</p>");
   h.AppendLine("</section>");
   h.AppendLine("<section><h2>Průběh jednotlivých testů</h2>");
-  foreach(cTestResult TR in oReport.aoTests)
-  {h.Append("<h3>").Append(Esc(TR.szTestId)).Append(" — ").Append(Esc(TR.szTitle)).Append("</h3>");h.Append("<p>").Append(Esc(TR.szDescription)).Append("</p>");
+  foreach(cTestResult oTest in oReport.aoTests)
+  {h.Append("<h3>").Append(Esc(oTest.szTestId)).Append(" — ").Append(Esc(oTest.szTitle)).Append("</h3>");h.Append("<p>").Append(Esc(oTest.szDescription)).Append("</p>");
    // An error on a skipped test uses the skip colour rather than the failure colour.
-   if(TR.szError!=null)h.Append("<p class=\"").Append(TR.bSkipped?"skip":"bad").Append("\">").Append(Esc(TR.szError)).Append("</p>");
+   if(oTest.szError!=null)h.Append("<p class=\"").Append(oTest.bSkipped?"skip":"bad").Append("\">").Append(Esc(oTest.szError)).Append("</p>");
    // The chart needs at least two cycle values to draw a line.
-   if(TR.aoCycleValues.Count>=2)
-   {h.Append(ChartSvg(TR.aoCycleValues));h.Append("<p class=\"sub\">Osa X: pořadí cyklu; osa Y: ").Append(Esc(TR.szUnit)).Append(". ")
-    .Append("Zobrazeno ").Append(Math.Min(TR.aoCycleValues.Count,800)).Append(" z ").Append(TR.aoCycleValues.Count).Append(" bodů (při vyšším počtu je graf převzorkován).</p>");}
-   if(TR.aoConcurrency.Count>0)
+   if(oTest.aoCycleValues.Count>=2)
+   {h.Append(ChartSvg(oTest.aoCycleValues));h.Append("<p class=\"sub\">Osa X: pořadí cyklu; osa Y: ").Append(Esc(oTest.szUnit)).Append(". ")
+    .Append("Zobrazeno ").Append(Math.Min(oTest.aoCycleValues.Count,800)).Append(" z ").Append(oTest.aoCycleValues.Count).Append(" bodů (při vyšším počtu je graf převzorkován).</p>");}
+   if(oTest.aoConcurrency.Count>0)
    {h.AppendLine("<details><summary>CON-01: souběh podle počtu spojení</summary><div class=\"scroll\"><table><thead><tr><th>Cyklus</th><th>Spojení</th><th>Dotazy</th><th>Čas [ms]</th><th>Dotazy/s</th></tr></thead><tbody>");
-    foreach(cConcurrencyLevel L in TR.aoConcurrency)h.Append("<tr><td>").Append(L.iCycle).Append("</td><td>").Append(L.iWorkers).Append("</td><td>").Append(L.iCompletedQueries).Append("</td><td>").Append(Fmt(L.dElapsedMs)).Append("</td><td>").Append(Fmt(L.dOpsPerSec)).Append("</td></tr>");
+    foreach(cConcurrencyLevel oLevel in oTest.aoConcurrency)h.Append("<tr><td>").Append(oLevel.iCycle).Append("</td><td>").Append(oLevel.iWorkers).Append("</td><td>").Append(oLevel.iCompletedQueries).Append("</td><td>").Append(Fmt(oLevel.dElapsedMs)).Append("</td><td>").Append(Fmt(oLevel.dOpsPerSec)).Append("</td></tr>");
     h.AppendLine("</tbody></table></div></details>");}
   }
   h.AppendLine("</section>");
   if(oReport.aoCycles.Count>0)
   {h.AppendLine("<section><h2>Jednotlivé cykly</h2><details><summary>Podrobné časy všech dokončených cyklů</summary><div class=\"scroll\"><table><thead><tr><th>Cyklus</th><th>Dokončení UTC</th><th>Doba cyklu [s]</th><th>Celkem [min]</th><th>Chybné testy</th></tr></thead><tbody>");
-   foreach(cCycleSummary C in oReport.aoCycles)h.Append("<tr><td>").Append(C.iCycle).Append("</td><td>").Append(C.dtFinishedUtc.ToString("u",System.Globalization.CultureInfo.InvariantCulture)).Append("</td><td>").Append(Fmt(C.dElapsedMs/1000d)).Append("</td><td>").Append(Fmt(C.dCumulativeMs/60000d)).Append("</td><td>").Append(C.iErrors).Append("</td></tr>");
+   foreach(cCycleSummary oCycle in oReport.aoCycles)h.Append("<tr><td>").Append(oCycle.iCycle).Append("</td><td>").Append(oCycle.dtFinishedUtc.ToString("u",System.Globalization.CultureInfo.InvariantCulture)).Append("</td><td>").Append(Fmt(oCycle.dElapsedMs/1000d)).Append("</td><td>").Append(Fmt(oCycle.dCumulativeMs/60000d)).Append("</td><td>").Append(oCycle.iErrors).Append("</td></tr>");
    h.AppendLine("</tbody></table></div></details></section>");}
   h.AppendLine("<section><h2>Identifikace prostředí</h2><div class=\"meta\">");
   Meta(h,"Počítač klienta",oReport.oClient.szMachine);Meta(h,"OS klienta",oReport.oClient.szOperatingSystem);Meta(h,"CPU klienta",oReport.oClient.szCpuName);
@@ -89,22 +89,21 @@ internal static class cHtmlReport
   h.AppendLine("<p>Data se generují bez závislosti na počtu záznamů v katalogových pohledech. EXTENDED používá 50 000 hlavních řádků, 1000 pomocných a 1 MiB pseudonáhodná binární data. Úklid probíhá pouze nad konkrétními objekty vytvořenými tímto během; při havárii či nuceném ukončení procesu může být nutné manuální odstranění.</p>");
   h.AppendLine("<p>Hlavní hodnota každého testu za celý běh je medián hlavních hodnot jednotlivých cyklů. P95 je 95. percentil těchto cyklických hodnot. U CON-01 jsou vyšší hodnoty lepší, u ostatních nižší.</p>");
   h.AppendLine("<h3>Pokusy o připojení</h3><ul>");
-  foreach(string A in oReport.aszConnectionAttempts)h.Append("<li>").Append(Esc(A)).Append("</li>");
+  foreach(string szAttempt in oReport.aszConnectionAttempts)h.Append("<li>").Append(Esc(szAttempt)).Append("</li>");
   h.AppendLine("</ul></section>");
-  string json=JsonSerializer.Serialize(oReport);
-  h.Append("<script type=\"application/json\" id=\"sqlbenchmark-data\">").Append(json).AppendLine("</script>");
+  h.Append("<script type=\"application/json\" id=\"sqlbenchmark-data\">").Append(JsonSerializer.Serialize(oReport)).AppendLine("</script>");
   h.AppendLine("</main><footer>SQLBenchmark · AlriDor, s.r.o. · Samostatný HTML report</footer></body></html>");
   // The trailing line break from the last AppendLine is trimmed, so the text handed over ends at
   // the closing html tag.
   cCrcReport.Write(szPath,h.ToString().TrimEnd('\r','\n'));
  }
- static string ChartSvg(System.Collections.Generic.List<cCycleValue> aoPoints)
- {var pts=aoPoints.Count<=800?aoPoints:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,800),i=>aoPoints[(int)Math.Round(i*(aoPoints.Count-1d)/799d)]));
+ static string ChartSvg(List<cCycleValue> aoPoints)
+ {var pts=aoPoints.Count<=800?aoPoints:Enumerable.Range(0,800).Select(i=>aoPoints[(int)Math.Round(i*(aoPoints.Count-1d)/799d)]).ToList();
   // Min and max come from every point, not just the thinned ones, so the axis labels show the real
   // extremes even when a spike is skipped. A flat series gets a span of max(1, 5 % of max), which
   // avoids dividing by zero. For example, all values at 200 give a span of 10, and the line is
   // drawn along the top.
-  double min=System.Linq.Enumerable.Min(aoPoints,oPoint=>oPoint.dValue),max=System.Linq.Enumerable.Max(aoPoints,oPoint=>oPoint.dValue),span=max-min;if(span<=1e-10)span=Math.Max(1,max*0.05);
+  double min=aoPoints.Min(oPoint=>oPoint.dValue),max=aoPoints.Max(oPoint=>oPoint.dValue),span=max-min;if(span<=1e-10)span=Math.Max(1,max*0.05);
   // X places points by cycle number rather than list position, so gaps in cycle numbers show as
   // gaps. Cycle 1 maps to 45 and the last cycle to 708. This assumes the list is ordered so its
   // last item holds the highest cycle. Y maps max to 13 and min to 107, which is the baseline
@@ -113,7 +112,7 @@ internal static class cHtmlReport
   // Path coordinates use the invariant culture because SVG needs a decimal point. Fmt's Czech
   // decimal comma would break the path data.
   string p=string.Join(" ",pts.Select((oPoint,i)=>(i==0?"M":"L")+X(oPoint.iCycle).ToString("0.##",System.Globalization.CultureInfo.InvariantCulture)+","+Y(oPoint.dValue).ToString("0.##",System.Globalization.CultureInfo.InvariantCulture)));
-  var h=new System.Text.StringBuilder();
+  var h=new StringBuilder();
   h.Append("<svg class=\"chart\" viewBox=\"0 0 720 135\" role=\"img\" aria-label=\"Vývoj hodnot testu v čase\" xmlns=\"http://www.w3.org/2000/svg\">");
   h.Append("<line x1=\"45\" y1=\"107\" x2=\"708\" y2=\"107\" stroke=\"#ccdce4\"/>");
   h.Append("<path class=\"chartline\" d=\"").Append(p).Append("\"/>");
