@@ -55,7 +55,7 @@ internal static class Program
             Console.WriteLine("Režim: automaticky EXTENDED, při neúspěšné přípravě STANDARD.");
 
             bool bIcoVerified = false;
-            using System.Threading.CancellationTokenSource oCancellation = new System.Threading.CancellationTokenSource();
+            using CancellationTokenSource oCancellation = new CancellationTokenSource();
             // Setting Cancel keeps the process alive so the current cycle can finish. Only the
             // first Ctrl+C requests cancellation, and later ones are just swallowed.
             ConsoleCancelEventHandler oHandler = delegate(object? _, ConsoleCancelEventArgs oEvent)
@@ -103,9 +103,8 @@ internal static class Program
             string szOutPath = oOptions.szOutPath ?? Path.Combine(
                 Environment.CurrentDirectory,
                 "SQLBenchmark_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".html");
-            string? szHtmlPath = szOutPath;
-            cHtmlReport.Save(oReport, szHtmlPath);
-            Console.WriteLine("HTML: " + Path.GetFullPath(szHtmlPath));
+            cHtmlReport.Save(oReport, szOutPath);
+            Console.WriteLine("HTML: " + Path.GetFullPath(szOutPath));
 
             // bIcoVerified stays false when the connection fails. In that case no draft is
             // exported, even though the HTML is written.
