@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
-using System.Data;
 using System.Data.Odbc;
 using System.Diagnostics;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace SQLBenchmark;
 
@@ -44,7 +40,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         {
             using (OdbcCommand warm = oWs.Command("SELECT CAST(1 AS int)"))
             {
-                for (int I = 0; I < 5; ++I)
+                for (int i = 0; i < 5; ++i)
                     warm.ExecuteScalar();
             }
 
@@ -54,10 +50,9 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
             // Workers are opened with a throwaway report so their connection details do not
             // overwrite the main report. Any failure above also skips this step, because it shares
             // the try block.
-            for (int I = 0; I < 4; ++I)
+            for (int i = 0; i < 4; ++i)
             {
-                var o = cConnections.Connect(oOptions, new cRunReport());
-                aoWorkers.Add(o);
+                aoWorkers.Add(cConnections.Connect(oOptions, new cRunReport()));
             }
         }
         catch (Exception ex)
@@ -220,7 +215,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
     {
         var oBatch = new cBatch();
         using var cmd = oWs.Command("SELECT CAST(1 AS int)");
-        for (int I = 0; I < iNetSamples; ++I)
+        for (int i = 0; i < iNetSamples; ++i)
         {
             long ln = Stopwatch.GetTimestamp();
             object? sc = cmd.ExecuteScalar();
@@ -235,7 +230,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
     {
         var oBatch = new cBatch();
         using var cmd = oWs.Command(szCpuSql);
-        for (int I = 0; I < iCpuSamples; ++I)
+        for (int i = 0; i < iCpuSamples; ++i)
         {
             long ln = Stopwatch.GetTimestamp();
             object? sc = cmd.ExecuteScalar();
@@ -273,7 +268,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
     {
         var oBatch = new cBatch { szThroughputUnit = "řádků/s" };
         using var cmd = oWs.Command($"SELECT TOP ({iReadRows}) id,payload FROM {oWs.Data} ORDER BY id");
-        for (int S = 0; S < iReadSamples; ++S)
+        for (int i = 0; i < iReadSamples; ++i)
         {
             long ln = Stopwatch.GetTimestamp();
             int n = 0, check = 0;
@@ -316,7 +311,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
             {
                 using var oCommand = new OdbcCommand(szCpuSql, oConnection) { CommandTimeout = 90 };
                 oGate.Wait();
-                for (int I = 0; I < iConcurrencyQueries; ++I)
+                for (int i = 0; i < iConcurrencyQueries; ++i)
                     if (oCommand.ExecuteScalar() == null) throw new InvalidOperationException("CON: prázdný CPU výsledek.");
                 return iConcurrencyQueries;
             })).ToArray();
@@ -354,12 +349,12 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         var oBatch = new cBatch();
         using var cmd = oWs.Command($"SELECT id,group_id FROM {oWs.Data} WHERE id=?");
         var p = cmd.Parameters.Add("p_id", OdbcType.Int);
-        for (int I = 0; I < iSeekSamples; ++I)
+        for (int i = 0; i < iSeekSamples; ++i)
         {
             // The key always falls in 1..50000 and differs by cycle and sample. For cycle 1 and
             // sample 0 it is 1+7919=7920. Long arithmetic keeps the products from overflowing int
             // on long runs.
-            int key = 1 + (int)((iCycle * 7919L + I * 4093L) % 50_000L);
+            int key = 1 + (int)((iCycle * 7919L + i * 4093L) % cBenchmarkWorkspace.iDataRows);
             p.Value = key;
             long ln = Stopwatch.GetTimestamp();
             object? sc = cmd.ExecuteScalar();
@@ -379,11 +374,11 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         using var cmd = oWs.Command($"SELECT id,payload FROM {oWs.Data} WHERE id BETWEEN ? AND ? ORDER BY id");
         var pFrom = cmd.Parameters.Add("p_from", OdbcType.Int);
         var pTo = cmd.Parameters.Add("p_to", OdbcType.Int);
-        for (int S = 0; S < iRangeSamples; ++S)
+        for (int i = 0; i < iRangeSamples; ++i)
         {
             // The start falls in 1..49500, so the end (start+499) never goes past 49999. For cycle
             // 1 and sample 0 the range is 132..631. Exactly 500 rows must come back.
-            int iFrom = 1 + (int)((iCycle * 131L + S * 1709L) % (50_000L - iWidth));
+            int iFrom = 1 + (int)((iCycle * 131L + i * 1709L) % (cBenchmarkWorkspace.iDataRows - iWidth));
             pFrom.Value = iFrom; pTo.Value = iFrom + iWidth - 1;
             long ln = Stopwatch.GetTimestamp();
             int n = 0;
@@ -406,7 +401,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         oWs.InsertBlob();
         oBatch.Add(Elapsed(ln), 1);
         long lnLen = Convert.ToInt64(oWs.Scalar($"SELECT DATALENGTH(content) FROM {oWs.Blob} WHERE id=1"), CultureInfo.InvariantCulture);
-        if (lnLen != 1_048_576L) throw new InvalidOperationException("BLOB-W: chybná délka zapsaných dat.");
+        if (lnLen != cBenchmarkWorkspace.iBlobBytes) throw new InvalidOperationException("BLOB-W: chybná délka zapsaných dat.");
         return oBatch;
     }
 
@@ -429,7 +424,7 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         const int iOrders = 5_000;
         var oBatch = new cBatch { szThroughputUnit = "řádků/s" };
         using var cmd = oWs.Command($"SELECT d.id,p.id FROM {oWs.Data} AS d\nINNER JOIN {oWs.Parent} AS p ON d.group_id=p.id\nWHERE p.id BETWEEN 21 AND 120");
-        for (int S = 0; S < iJoinSamples; ++S)
+        for (int i = 0; i < iJoinSamples; ++i)
         {
             long ln = Stopwatch.GetTimestamp();
             int n = 0;
@@ -496,11 +491,11 @@ internal sealed class cBenchmarkRunner(cCliOptions oOptions, cRunReport oReport,
         var oBatch = new cBatch();
         using var cmd = oWs.Command($"INSERT INTO {oWs.Tx}(id,amount) VALUES(?,1)");
         var p = cmd.Parameters.Add("p_id", OdbcType.BigInt);
-        for (int I = 0; I < iTxSamples; ++I)
+        for (int i = 0; i < iTxSamples; ++i)
         {
-            // Ids are iCycle*100+I, so cycle 3 uses 300..309. The table is emptied first, so ids
+            // Ids are iCycle*100+i, so cycle 3 uses 300..309. The table is emptied first, so ids
             // cannot collide within the cycle.
-            p.Value = iCycle * 100L + I;
+            p.Value = iCycle * 100L + i;
             using OdbcTransaction tx = cmd.Connection!.BeginTransaction();
             cmd.Transaction = tx;
             long ln = Stopwatch.GetTimestamp();
