@@ -106,8 +106,7 @@ internal sealed class cBenchmarkWorkspace : IDisposable
         foreach (var part in names)
             if (part != "tx" || bPermanent)
             {
-                var value = bPermanent ? $"{szSchemaQuoted}.{Quote(Prefix + part)}" : Quote("#" + Prefix + part);
-                oNames[part] = value;
+                oNames[part] = bPermanent ? $"{szSchemaQuoted}.{Quote(Prefix + part)}" : Quote("#" + Prefix + part);
             }
 
         CreateTable(Data, "id int NOT NULL, group_id int NOT NULL, sort_key int NOT NULL, payload char(128) NOT NULL", bPermanent);
