@@ -20,7 +20,7 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
     private NetworkStream oStream = null!;
     private int iPacketSize = 4096;
     private byte[] abyTransaction = new byte[8];
-    private static readonly Dictionary<int, string> aszProcedures = new() { [10] = "sp_executesql", [13] = "sp_prepexec", [15] = "sp_unprepare" };
+    private static readonly Dictionary<int, string> oProcedures = new() { [10] = "sp_executesql", [13] = "sp_prepexec", [15] = "sp_unprepare" };
     private int iLastHandle;
     private cSqlSession? oSql;
 
@@ -218,7 +218,7 @@ internal sealed class cTdsSession(TcpClient oClient, string szDataFolder, IReadO
         int iNameLength = UShort(aby, iAt);
         iAt += 2;
         string szProcedure;
-        if (iNameLength == 0xFFFF) { szProcedure = aszProcedures.GetValueOrDefault(UShort(aby, iAt), "#" + UShort(aby, iAt)); iAt += 2; }
+        if (iNameLength == 0xFFFF) { szProcedure = oProcedures.GetValueOrDefault(UShort(aby, iAt), "#" + UShort(aby, iAt)); iAt += 2; }
         else { szProcedure = Unicode(aby, iAt, iNameLength * 2).ToLowerInvariant(); iAt += iNameLength * 2; }
         iAt += 2;
         List<(string szName, object? oValue)> aoParameters = [];
